@@ -216,7 +216,7 @@ namespace ZenteVel
                         Width = orientation == 1 ? landscape : portrait,
                         Height = orientation == 1 ? portrait : landscape,
                         Cols = matrices[mi, 0], Rows = matrices[mi, 1],
-                        Margin = o.MarginMm * 72.0 / 25.4, Gap = o.Nup == 1 ? 0 : 6
+                        Margin = (double)o.MarginMm * 72.0 / 25.4, Gap = o.Nup == 1 ? 0 : 6
                     };
                     // نختار الاتجاه والمصفوفة اللذين يعطيان الصفحة أكبر مقياس في التخطيط.
                     double scale = Math.Min(candidate.CellWidth / sourceWidth, candidate.CellHeight / sourceHeight);
