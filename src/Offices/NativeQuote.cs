@@ -38,6 +38,7 @@ for(var start=0;start<text.Length;){
 if(Bottom-y<36)Page(false);
 var rest=text.Substring(start);int chars,lines;
 var size=g.MeasureString(rest,font,new SizeF(Right-Left,Bottom-y-5),rtl,out chars,out lines);
+if(g.MeasureString(rest,font,Right-Left,rtl).Height<=Bottom-y-5)chars=rest.Length;
 if(chars==0){Page(false);continue;}
 Draw(rest.Substring(0,chars),font,brush,Left,y,Right-Left,size.Height+5);
 y+=(float)Math.Ceiling(size.Height)+5;start+=chars;
