@@ -190,7 +190,7 @@ namespace ZenteVel
                     string sheets = "—", price = "—";
                     try { Metrics m = Calc.For(job); sheets = m.Sheets.ToString(); price = Reports.Money(Calc.Price(order, job, m)); }
                     catch (UserError) { }
-                    string state = job.Status == "reading" ? "جارٍ القراءة…" : job.Status == "error" ? job.Error : read != null ? "جاهز · " + read.Reader : "بانتظار القراءة";
+                    string state = job.Status == "reading" ? "جارٍ القراءة…" : job.Status == "error" ? job.Error : read != null ? "جاهز" + (string.IsNullOrEmpty(read.Reader) ? string.Empty : " · " + read.Reader) : "بانتظار القراءة";
                     if (!string.IsNullOrEmpty(job.LastPrintState)) state += " · " + job.LastPrintState;
                     object[] values = { job.Enabled, job.Name, PageGroups.Label(PageGroups.Kind(job)), read == null ? string.Empty : read.PdfPages + (read.HiddenSlides > 0 && !o.IncludeHidden ? " (+" + read.HiddenSlides + " مخفية)" : string.Empty), o.Nup.ToString(), o.Duplex, o.PageBorder, o.Copies.ToString(), o.Range, sheets, price, state };
                     for (int i = 0; i < values.Length; i++) row.Cells[i].Value = values[i];

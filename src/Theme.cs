@@ -27,7 +27,7 @@ namespace ZenteVel
             form.Font = Font(10f, FontStyle.Regular);
             form.BackColor = Background;
             form.ForeColor = Ink;
-            form.Size = new Size(width, height);
+            form.ClientSize = new Size(width, height);
             form.StartPosition = FormStartPosition.CenterScreen;
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -58,6 +59,29 @@ namespace ZenbeBex.Tests
                 "ppt/_rels/presentation.xml.rels", Rels + links + "</Relationships>" }.ToList();
             for (int i = 0; i < hidden.Length; i++) entries.AddRange(new[] { "ppt/slides/slide" + (i + 1) + ".xml", "<p:sld xmlns:p=\"" + P + "\"" + (hidden[i] ? " show=\"0\"" : "") + "/>" });
             return Zip("deck.pptx", entries.ToArray());
+        }
+
+        /// <summary>A .pptx that LibreOffice makes from a PDF, one slide a page; a true flag hides that slide.</summary>
+        public static string Slides(params bool[] hidden)
+        {
+            string pdf = Pdf(hidden.Length), folder = Path.GetDirectoryName(pdf), deck = Path.Combine(folder, "doc.pptx");
+            string arguments = "-env:UserInstallation=" + new Uri(Path.Combine(folder, "profile")).AbsoluteUri + " --headless --infilter=impress_pdf_import --convert-to pptx --outdir " + folder + " " + pdf;
+            using (Process office = Process.Start(new ProcessStartInfo("soffice", arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                office.StandardOutput.ReadToEnd();
+                office.WaitForExit();
+            }
+            using (ZipArchive zip = new ZipArchive(File.Open(deck, FileMode.Open), ZipArchiveMode.Update))
+                for (int i = 0; i < hidden.Length; i++)
+                {
+                    if (!hidden[i]) continue;
+                    ZipArchiveEntry entry = zip.GetEntry("ppt/slides/slide" + (i + 1) + ".xml");
+                    string xml;
+                    using (StreamReader reader = new StreamReader(entry.Open())) xml = reader.ReadToEnd();
+                    entry.Delete();
+                    using (StreamWriter writer = new StreamWriter(zip.CreateEntry(entry.FullName).Open())) writer.Write(xml.Replace("<p:sld ", "<p:sld show=\"0\" "));
+                }
+            return deck;
         }
 
         /// <summary>A .docx whose paragraphs each start a new page.</summary>

@@ -56,6 +56,18 @@ namespace ZenbeBex.Tests
         }
 
         [Fact]
+        public void CountedDeckGetsAPdfOfItsShownSlidesForPreviewAndPrint()
+        {
+            string deck = Files.Slides(false, true, false);
+            Job job = new Job { SourcePath = deck, Result = ProbeRunner.Read(deck, false, true, () => false, false) };
+            Assert.True(job.Result.CountOnly, job.Result.Error);
+            PrintSource.EnsurePdf(job, () => false);
+            Assert.False(job.Result.CountOnly);
+            Assert.Equal(new[] { 1, 3 }, job.Result.SourceNumbers);
+            Assert.Equal(2, PdfEngine.Count(job.Result.PdfPath));
+        }
+
+        [Fact]
         public void PhotoSetIsSortedNaturallyWithOnePdfPagePerPhoto()
         {
             string folder = Files.Folder();
