@@ -47,6 +47,13 @@ namespace ZenbeBex.Tests
         }
 
         [Fact]
+        public void PriceCellsTakeArabicOrLatinDigitsAndEmptyIsZero()
+        {
+            Assert.Equal(new[] { 12m, 0.75m, 0m }, new[] { Digits.Money("١٢"), Digits.Money("0.75"), Digits.Money(null) });
+            Assert.Throws<UserError>(() => Digits.Money("خمسة"));
+        }
+
+        [Fact]
         public void RangesUseSlideNumbersArabicDigitsAndRefuseBadRanges()
         {
             Job deck = Files.Read(2, new PrintOptions(), "slides");
