@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -160,7 +161,7 @@ namespace ZenteVel
             grid.Columns.Add("paper", "المقاس"); grid.Columns.Add("color", "الطباعة"); grid.Columns.Add("face", "سعر الوجه"); grid.Columns.Add("single", "سعر الورقة وجه واحد"); grid.Columns.Add("double", "سعر الورقة وجهين");
             var widths = new[] { 70, 110, 110, 195, 195 }; for (var i = 0; i < widths.Length; i++) grid.Columns[i].Width = widths[i];
             grid.Columns[0].ReadOnly = grid.Columns[1].ReadOnly = true; grid.RowTemplate.Height = 36; grid.ColumnHeadersHeight = 50;
-            foreach (var rate in Result.Rates) grid.Rows.Add(rate.Paper, rate.Color ? "ملون" : "أسود وأبيض", rate.Face.ToString("0.####"), rate.Single.ToString("0.####"), rate.Double.ToString("0.####"));
+            foreach (var rate in Result.Rates) grid.Rows.Add(rate.Paper, rate.Color ? "ملون" : "أسود وأبيض", rate.Face.ToString("0.####", CultureInfo.InvariantCulture), rate.Single.ToString("0.####", CultureInfo.InvariantCulture), rate.Double.ToString("0.####", CultureInfo.InvariantCulture));
             grid.DataError += (s, e) => e.ThrowException = false;
             root.Controls.Add(grid, 0, 2);
             last = new CheckBox { Text = "في طلب الوجهين: تسعير الورقة الأخيرة ذات الوجه الواحد بسعر الوجهين", Dock = DockStyle.Fill, Checked = Result.LastSingleAsDouble };

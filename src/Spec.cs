@@ -57,7 +57,7 @@ public static class PrintBatch {
                 progress("تجهيز " + job.Name); PrintSource.EnsurePdf(job, cancelled); string path = Path.Combine(directory, (++sequence).ToString("D4") + ".pdf");
                 int actual = PdfEngine.Build(job.Result.PdfPath, Ranges.PdfIndices(job), job.Options, path, true); Metrics m = Calc.For(job);
                 long expected = m.FacesPerCopy + (job.Options.Duplex && m.FacesPerCopy % 2 == 1 ? 1 : 0); if (actual != expected) throw new UserError("عدد أوجه ملف الطباعة لا يطابق الحساب للملف " + job.Name + ".");
-                prepared.Add(new PreparedPrintJob { Source = job, PdfPath = path, PdfFaces = actual });
+                prepared.Add(new PreparedPrintJob { Source = job, PdfPath = path, PdfFaces = actual, PageSize = PdfEngine.Size(path, 0), Prepared = true });
             }
             Reports.RequireSourcesReady(order); return prepared;
         } catch { try { Directory.Delete(directory, true); } catch { } throw; }

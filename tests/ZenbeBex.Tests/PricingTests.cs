@@ -1,5 +1,8 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 using ZenteVel;
 
@@ -51,6 +54,22 @@ namespace ZenbeBex.Tests
         {
             Assert.Equal(new[] { 12m, 0.75m, 0m }, new[] { Digits.Money("١٢"), Digits.Money("0.75"), Digits.Money(null) });
             Assert.Throws<UserError>(() => Digits.Money("خمسة"));
+        }
+
+        [Fact]
+        public void PricesDialogShowsPricesItReadsBackWhateverTheCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("fr-FR");
+            try
+            {
+                using (PricesDialog dialog = new PricesDialog(Book("sheet", false)))
+                {
+                    DataGridViewRow row = dialog.Controls[0].Controls.OfType<DataGridView>().Single().Rows[0];
+                    Assert.Equal(new[] { 0.4m, 0.5m, 0.8m }, new[] { 2, 3, 4 }.Select(i => Digits.Money(row.Cells[i].Value)));
+                }
+            }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
         }
 
         [Fact]
