@@ -148,7 +148,7 @@ namespace ZenteVel {
         }
 
         static void ExportWord(string source, string destination, InspectRequest request) {
-            dynamic word = null; dynamic doc = null; dynamic converted = null;
+            dynamic word = null; dynamic documents = null; dynamic converted = null;
             bool createdHere = false; object oldSecurity = null; object oldAlerts = null;
             try {
                 HashSet<int> before = Running("WINWORD");
@@ -157,9 +157,9 @@ namespace ZenteVel {
                 createdHere = RecordOwnership(word, before, request.Journal);
                 oldSecurity = word.AutomationSecurity; word.AutomationSecurity = 3; oldAlerts = word.DisplayAlerts;
                 if (createdHere) word.DisplayAlerts = 0;
-                if (createdHere) word.Visible = false; doc = word.Documents;
+                if (createdHere) word.Visible = false; documents = word.Documents;
                 // Keep the password confirmation and repair optimizations off: conversion must open the saved file as-is.
-                converted = doc.Open(FileName: source, ConfirmConversions: false, ReadOnly: true, AddToRecentFiles: false, PasswordDocument: "talnotra-no-password-" + Guid.NewGuid().ToString("N"), Revert: false, Visible: false, OpenAndRepair: false, NoEncodingDialog: true);
+                converted = documents.Open(FileName: source, ConfirmConversions: false, ReadOnly: true, AddToRecentFiles: false, PasswordDocument: "talnotra-no-password-" + Guid.NewGuid().ToString("N"), Revert: false, Visible: false, OpenAndRepair: false, NoEncodingDialog: true);
                 if (oldSecurity != null) { word.AutomationSecurity = oldSecurity; oldSecurity = null; }
                 converted.Repaginate();
                 // Export the complete current layout: bookmarks and structure tags stay disabled.
@@ -175,22 +175,22 @@ namespace ZenteVel {
             finally {
                 // Close the COM document explicitly.
                 if (converted != null) { try { converted.Close(SaveChanges: 0); } catch {} }
-                if (word != null) { try { if (oldSecurity != null) word.AutomationSecurity = oldSecurity; } catch {} try { if (oldAlerts != null) word.DisplayAlerts = oldAlerts; } catch {} if (createdHere) { try { if (Convert.ToInt32(doc.Count) == 0) word.Quit(SaveChanges: 0); } catch {} } }
-                Release(converted); Release(doc); Release(word); GC.Collect(); GC.WaitForPendingFinalizers();
+                if (word != null) { try { if (oldSecurity != null) word.AutomationSecurity = oldSecurity; } catch {} try { if (oldAlerts != null) word.DisplayAlerts = oldAlerts; } catch {} if (createdHere) { try { if (Convert.ToInt32(documents.Count) == 0) word.Quit(SaveChanges: 0); } catch {} } }
+                Release(converted); Release(documents); Release(word); GC.Collect(); GC.WaitForPendingFinalizers();
             }
         }
 
         static void ExportPowerPoint(string source, string destination, InspectRequest request, CountResult result) {
-            dynamic app = null, presentation = null, slides = null, converted = null;
+            dynamic app = null, presentations = null, slides = null, converted = null;
             bool createdHere = false; object oldSecurity = null, oldAlerts = null;
             try {
                 HashSet<int> before = Running("POWERPNT");
                 Type pt = Type.GetTypeFromProgID("PowerPoint.Application"); if (pt == null) throw new UserError("PowerPoint المكتبي غير متاح. تأكد من تثبيته وتشغيله مرة واحدة.");
                 app = Activator.CreateInstance(pt);
                 createdHere = RecordOwnership(app, before, request.Journal);
-                presentation = app.Presentations;
+                presentations = app.Presentations;
                 oldSecurity = app.AutomationSecurity; app.AutomationSecurity = 3; oldAlerts = app.DisplayAlerts;
-                if (createdHere) app.DisplayAlerts = 1; converted = presentation.Open(source, -1, 0, 0); // WithWindow=False
+                if (createdHere) app.DisplayAlerts = 1; converted = presentations.Open(source, -1, 0, 0); // WithWindow=False
                 if (oldSecurity != null) { app.AutomationSecurity = oldSecurity; oldSecurity = null; }
                 slides = converted.Slides; int count = slides.Count; List<int> selected = new List<int>(); int hidden = 0;
                 for (int i=1;i<=count;i++) { dynamic slide=null; dynamic transition=null; try { slide = slides.Item(i); transition = slide.SlideShowTransition; bool concealed = Convert.ToInt32(transition.Hidden) != 0; if (concealed) hidden++; if (request.IncludeHidden || !concealed) selected.Add(i); } finally { Release(transition); Release(slide); } }
@@ -216,8 +216,8 @@ namespace ZenteVel {
             }
             finally {
                 if (converted != null) { try { try { converted.Saved = -1; } catch {} converted.Close(); } catch {} }
-                if (app != null) { try { if (oldSecurity != null) app.AutomationSecurity = oldSecurity; } catch {} try { if (oldAlerts != null) app.DisplayAlerts = oldAlerts; } catch {} if (createdHere) { try { if (Convert.ToInt32(presentation.Count) == 0) app.Quit(); } catch {} } }
-                Release(slides); Release(converted); Release(presentation); Release(app); GC.Collect(); GC.WaitForPendingFinalizers();
+                if (app != null) { try { if (oldSecurity != null) app.AutomationSecurity = oldSecurity; } catch {} try { if (oldAlerts != null) app.DisplayAlerts = oldAlerts; } catch {} if (createdHere) { try { if (Convert.ToInt32(presentations.Count) == 0) app.Quit(); } catch {} } }
+                Release(slides); Release(converted); Release(presentations); Release(app); GC.Collect(); GC.WaitForPendingFinalizers();
             }
         }
     }

@@ -4,10 +4,10 @@ using System.Drawing;
 
 namespace ZenteVel {
 public static class PageClassifier {
-    const double Root2=1.41421356237309504880,Tolerance=0.025,Delta=1.2941176470588236,DeltaTolerance=0.012;
+    const double Root2=1.41421356237309504880,Tolerance=0.025,Letter=1.2941176470588236,LetterTolerance=0.012;
     public static string Page(double w,double h) {
         if(double.IsNaN(w)||double.IsNaN(h)||double.IsInfinity(w)||double.IsInfinity(h)||w<=0||h<=0)return"review";
-        double r=Math.Max(w,h)/Math.Min(w,h);if(Math.Abs(r-Root2)<=Tolerance||Math.Abs(r-Delta)<=DeltaTolerance)return"a4";
+        double r=Math.Max(w,h)/Math.Min(w,h);if(Math.Abs(r-Root2)<=Tolerance||Math.Abs(r-Letter)<=LetterTolerance)return"a4";
         if(w>h&&(Math.Abs(r-(4.0/3))<=0.018||Math.Abs(r-(16.0/9))<=0.035||Math.Abs(r-1.6)<=0.025))return"slides";
         return"review";
     }

@@ -204,7 +204,7 @@ namespace ZenteVel
             if (o.Nup == 2 && o.TwoPageLayout == "horizontal") matrices = new int[,] { { 2, 1 } };
             if (o.Nup == 2 && o.TwoPageLayout == "vertical") matrices = new int[,] { { 1, 2 } };
 
-            PageLayout best = null; double bestArea = -1;
+            PageLayout best = null; double bestScale = -1;
             for (int orientation = 0; orientation <= 1; orientation++)
             {
                 if (o.Orientation == "portrait" && orientation == 1) continue;
@@ -220,7 +220,7 @@ namespace ZenteVel
                     };
                     // نختار الاتجاه والمصفوفة اللذين يعطيان الصفحة أكبر مقياس في التخطيط.
                     double scale = Math.Min(candidate.CellWidth / sourceWidth, candidate.CellHeight / sourceHeight);
-                    if (scale > bestArea) { bestArea = scale; best = candidate; }
+                    if (scale > bestScale) { bestScale = scale; best = candidate; }
                 }
             }
             if (best == null || best.CellWidth <= 0 || best.CellHeight <= 0) throw new UserError("تخطيط الصفحة غير صالح.");
