@@ -14,8 +14,8 @@ readonly List<string> images=new List<string>();
 readonly Font regular=new Font("Tahoma",14f,FontStyle.Regular,GraphicsUnit.Pixel),bold=new Font("Tahoma",15f,FontStyle.Bold,GraphicsUnit.Pixel),
 title=new Font("Tahoma",25f,FontStyle.Bold,GraphicsUnit.Pixel);
 readonly StringFormat rtl=new StringFormat(StringFormatFlags.DirectionRightToLeft){Alignment=StringAlignment.Near,Trimming=StringTrimming.None};
-readonly Brush ink=new SolidBrush(Color.FromArgb(24,48,52)),accent=new SolidBrush(Color.FromArgb(12,83,85)),tint=new SolidBrush(Color.FromArgb(235,243,241));
-readonly Pen rule=new Pen(Color.FromArgb(188,207,202));
+readonly Brush ink=new SolidBrush(Theme.Ink),accent=new SolidBrush(Theme.Teal),tint=new SolidBrush(Color.FromArgb(235,243,241));
+readonly Pen rule=new Pen(Theme.Line);
 NativeQuote(XmlDocument model,string folder){data=model.DocumentElement;dir=folder;}
 internal static void Save(XmlDocument model,string destination,string folder){using(var output=new NativeQuote(model,folder))output.Write(destination);}
 string Value(string field){return data[field].InnerText;}

@@ -111,7 +111,7 @@ namespace ZenteVel
                 using (FileStream fs = Sources.OpenSaved(path))
                 {
                     long length = fs.Length;
-                    if (length > (long)limitMb * 1024L * 1024L) throw new UserError("ملف PDF أكبر من " + limitMb + " ميجابايت.");
+                    if (length > limitMb * 1024L * 1024L) throw new UserError("ملف PDF أكبر من " + limitMb + " ميجابايت.");
                     data = new byte[(int)length];
                     int offset = 0;
                     while (offset < data.Length)
@@ -276,8 +276,7 @@ namespace ZenteVel
                     int outIndex = 0;
                     for (int start = 0; start < indices.Count; start += o.Nup)
                     {
-                        PageLayout page = layout;
-                        IntPtr newPage = FPDFPage_New(output, outIndex++, page.Width, page.Height);
+                        IntPtr newPage = FPDFPage_New(output, outIndex++, layout.Width, layout.Height);
                         if (newPage == IntPtr.Zero) throw new UserError("تعذر إنشاء صفحة الطباعة.");
                         try
                         {
@@ -292,11 +291,11 @@ namespace ZenteVel
                                 {
                                     form = FPDF_NewFormObjectFromXObject(xobject);
                                     if (form == IntPtr.Zero) throw new UserError("تعذر إدراج محتوى الصفحة.");
-                                    Point slotPosition = LayoutSlots.Cell(page, slot, o);
+                                    Point slotPosition = LayoutSlots.Cell(layout, slot, o);
                                     int row = slotPosition.Y; int col = slotPosition.X;
-                                    double scale = Math.Min(page.CellWidth / size.Width, page.CellHeight / size.Height);
-                                    double x = page.Margin + col * (page.CellWidth + page.Gap) + (page.CellWidth - size.Width * scale) / 2.0;
-                                    double y = page.Height - page.Margin - (row + 1) * page.CellHeight - row * page.Gap + (page.CellHeight - size.Height * scale) / 2.0;
+                                    double scale = Math.Min(layout.CellWidth / size.Width, layout.CellHeight / size.Height);
+                                    double x = layout.Margin + col * (layout.CellWidth + layout.Gap) + (layout.CellWidth - size.Width * scale) / 2.0;
+                                    double y = layout.Height - layout.Margin - (row + 1) * layout.CellHeight - row * layout.Gap + (layout.CellHeight - size.Height * scale) / 2.0;
                                     FPDFPageObj_Transform(form, scale, 0, 0, scale, x, y);
                                     if (FPDFPage_InsertObject(newPage, form) == 0) throw new UserError("تعذر تثبيت الصفحة في التخطيط.");
                                     form = IntPtr.Zero;
@@ -346,7 +345,7 @@ namespace ZenteVel
                             long copied = 0;
                             while (copied < size)
                             {
-                                int part = (int)Math.Min((long)buffer.Length, size - copied);
+                                int part = (int)Math.Min(buffer.Length, size - copied);
                                 Marshal.Copy(new IntPtr(data.ToInt64() + copied), buffer, 0, part);
                                 stream.Write(buffer, 0, part);
                                 copied += part;
