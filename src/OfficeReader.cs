@@ -20,7 +20,7 @@ internal static void PreserveZone(string source,string copy){
 if(Environment.OSVersion.Platform!=PlatformID.Win32NT)return;
 using(var input=CreateFile(source+":Zone.Identifier",0x80000000,7,IntPtr.Zero,3,0,IntPtr.Zero)){
 if(input.IsInvalid){var error=Marshal.GetLastWin32Error();if(error==2||error==3||error==123||error==1||error==50)return;throw new IOException("تعذرت قراءة معلومات مصدر ملف Office. رمز ويندوز "+error);}
-using(var output=CreateFile(copy+":Zone.Identifier",0x40000000,0,IntPtr.Zero,2,0,IntPtr.Zero)){if(output.IsInvalid)throw new IOException("تعذر نقل معلومات مصدر ملف Office. رمز ويندوز "+Marshal.GetLastWin32Error());using(var source_stream=new FileStream(input,FileAccess.Read))using(var output_stream=new FileStream(output,FileAccess.Write))source_stream.CopyTo(output_stream);}
+using(var output=CreateFile(copy+":Zone.Identifier",0x40000000,0,IntPtr.Zero,2,0,IntPtr.Zero)){if(output.IsInvalid)throw new IOException("تعذر نقل معلومات مصدر ملف Office. رمز ويندوز "+Marshal.GetLastWin32Error());using(var sourceStream=new FileStream(input,FileAccess.Read))using(var outputStream=new FileStream(output,FileAccess.Write))sourceStream.CopyTo(outputStream);}
 }}
 #region LibreOffice
 static string FindLibreOffice() {

@@ -131,7 +131,7 @@ namespace ZenteVel
             if (Rates == null) throw new UserError("جدول الأسعار مفقود.");
             foreach (var paper in new[] { "A4", "A3" }) foreach (var color in new[] { false, true })
                 {
-                    var matched = Rates.Where(rate2 => rate2.Paper == paper && rate2.Color == color).ToList();
+                    var matched = Rates.Where(rate => rate.Paper == paper && rate.Color == color).ToList();
                     if (matched.Count != 1) throw new UserError("جدول الأسعار يجب أن يتضمن سعرًا واحدًا لكل مقاس ولون.");
                     var r = matched[0];
                     if (r.Face < 0 || r.Single < 0 || r.Double < 0 || r.Face > 100000 || r.Single > 100000 || r.Double > 100000) throw new UserError("الأسعار يجب أن تكون بين صفر و100000.");
